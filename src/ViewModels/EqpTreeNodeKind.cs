@@ -1,0 +1,18 @@
+using System.Runtime.CompilerServices;
+using Plugin.Platform.Equipment.CfgCenter;
+using Prism.Regions;
+using BRAVANIA.Equipment.Cfg;
+using BRAVANIA.Shared;
+
+namespace Plugin.Platform.Equipment.ViewModels;
+
+/// <summary>
+/// Levels of the equipment tree, listed from the root down to parts.
+/// </summary>
+public enum EqpTreeNodeKind
+{
+    Equipment,
+    Station,
+    Module,
+    Part
+}
