@@ -5,7 +5,6 @@ using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Equipment.Abstractions;
 using BRAVANIA.Motion.Abstractions;
 using BRAVANIA.Plugin.SDK;
-using BRAVANIA.UI.Contracts;
 using BRAVANIA.Variable.Abstractions;
 using Plugin.Platform.Equipment.Services;
 using Plugin.Platform.Equipment.ViewModels;

@@ -1,24 +1,13 @@
 using BRAVANIA.Equipment.Abstractions;
 using BRAVANIA.Equipment.Actions;
-using BRAVANIA.Equipment.Binding;
 using BRAVANIA.Equipment.Parts;
 using BRAVANIA.Equipment.StateMachines;
 using BRAVANIA.Equipment.States;
 using BRAVANIA.Flow.Abstractions;
-using BRAVANIA.Equipment.Nodes;
 using Plugin.Platform.Equipment.Services;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using BRAVANIA.Machine.Stations;
-using BRAVANIA.Machine.Actions.Abstractions;
-using BRAVANIA.Machine.Actions.Execution;
-using BRAVANIA.Machine.Actions.Pipeline;
-using BRAVANIA.Machine.Actions.Registry;
-using BRAVANIA.Machine.Contracts.Variables;
-using BRAVANIA.Machine.HardwarePackages;
-using BRAVANIA.MachineDefinition.Primitives;
 using Plugin.Platform.Equipment.Models;
-using Plugin.Platform.Equipment.StateMachines;
 using EquipmentClass = Plugin.Platform.Equipment.Models.Equipment;
 using Plugin.Platform.Equipment.StateFlows;
 

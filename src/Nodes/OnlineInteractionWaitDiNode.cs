@@ -1,6 +1,5 @@
 using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Equipment.Abstractions;
-using BRAVANIA.Equipment.Nodes;
 using BRAVANIA.Flow.Abstractions;
 using BRAVANIA.Flow.Abstractions.Metadata;
 using BRAVANIA.Flow.Models;

@@ -179,7 +179,7 @@ public sealed class EquipmentRuntime : IEqpStateFlowLifecycle, IDisposable
 
     internal EquipmentOptions? ActiveOptions => _activeOptions;
 
-    public Task StopAsync(CancellationToken cancellationToken)
+    public Task StopAsync(CancellationToken cancellationToken = default)
     {
         EnsureInitialized();
         EnsureCanExecute(OperationCommand.Stop);

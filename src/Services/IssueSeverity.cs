@@ -3,13 +3,8 @@ using CommunityToolkit.Mvvm.Input;
 using MiniExcelLibs;
 using Plugin.Platform.Equipment.Services;
 using Prism.Events;
-using Prism.Regions;
-using BRAVANIA.Communication.Cfg;
 using BRAVANIA.Equipment.Cfg;
-using BRAVANIA.Flow.Cfg;
-using BRAVANIA.Motion.Cfg;
 using BRAVANIA.UI.Foundation;
-using BRAVANIA.UI.Foundation.Services;
 
 namespace Plugin.Platform.Equipment.Services;
 

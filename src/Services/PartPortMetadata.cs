@@ -46,8 +46,8 @@ internal static class PartPortMetadata
         if (typeof(IDigitalOutput).IsAssignableFrom(type)) { kind = HardwareResourceKeyKind.DigitalOutput; return true; }
         if (typeof(IAnalogInput).IsAssignableFrom(type)) { kind = HardwareResourceKeyKind.AnalogInput; return true; }
         if (typeof(IAnalogOutput).IsAssignableFrom(type)) { kind = HardwareResourceKeyKind.AnalogOutput; return true; }
-        if (typeof(IMotionAxis).IsAssignableFrom(type)) { kind = HardwareResourceKeyKind.Motion; return true; }
-        if (typeof(ICommChannel).IsAssignableFrom(type)) { kind = HardwareResourceKeyKind.Communication; return true; }
+        if (typeof(IMotionAxis).IsAssignableFrom(type)) { kind = HardwareResourceKeyKind.Axis; return true; }
+        if (typeof(ICommChannel).IsAssignableFrom(type)) { kind = HardwareResourceKeyKind.TcpChannel; return true; }
         // Types matching none of the interfaces are not ports and are skipped.
         kind = HardwareResourceKeyKind.Unknown;
         return false;

@@ -13,6 +13,7 @@ namespace Plugin.Platform.Equipment.Services;
 /// and owns at most one such run at a time. All ownership fields are read and written only under
 /// _executionGate.
 /// </summary>
+[BRAVANIA.Plugin.SDK.Registration.Singleton]
 public sealed class StateBehaviorExecutor
 {
     private readonly Lazy<IFlowProjectHost> _projectHost;
@@ -88,7 +89,7 @@ public sealed class StateBehaviorExecutor
         // The active machine configuration must point at the same flow binding snapshot that is
         // applied, compared ordinally, so a configuration and bindings from different applies are
         // never mixed.
-        if (!activation.Snapshots.TryGetValue(ConfigurationSnapshotDomain.Flow, out var flowSnapshot) || !StringComparer.Ordinal.Equals(flowSnapshot.SnapshotId, snapshot.SnapshotId))
+        if (!activation.Snapshots.TryGetValue(ConfigurationSnapshotDomain.FlowBinding, out var flowSnapshot) || !StringComparer.Ordinal.Equals(flowSnapshot.SnapshotId, snapshot.SnapshotId))
             return (null, StateFlowRunResult.Fail("设备动作未启动：活动配置与流程绑定不一致，禁止混用。"));
         // The binding snapshot must have been built for the loaded project id and exact version; a
         // reloaded or edited project invalidates it until bindings are applied again.
@@ -96,18 +97,18 @@ public sealed class StateBehaviorExecutor
             return (null, StateFlowRunResult.Fail("活动状态流程绑定与当前工程版本不一致，请重新应用配置。"));
         if (!snapshot.FlowSlots.TryGetValue(state, out var binding))
             return (null, StateFlowRunResult.Fail($"动作态 {state} 缺少入口流程绑定。"));
-        if (state == EquipmentState.AutoRun)
+        if (state == EquipmentState.Running)
         {
             // Production entry flows whose ids the raw endpoint policy lists are rejected before
             // anything else about production is checked. Code channel bindings skip this check.
-            if (binding.Channel == StateFlowChannel.Flow && descriptor.RawEndpointFlowIds.Contains(binding.FlowId))
+            if (binding.Channel == StateFlowChannel.EspFlow && descriptor.RawEndpointFlowIds.Contains(binding.FlowId))
                 return (null, StateFlowRunResult.Fail("生产未启动：入口流程含有直接写数字输出或等数字输入的步骤。"));
             if (production == null) return (null, StateFlowRunResult.Fail("生产未启动：没有本次生产的启动信息。"));
             // The start context must carry a job and correlation id and match the current
             // activation (twice, on the context and on its process start binding), the binding
             // snapshot and, for flow bindings, the entry flow id. Any one mismatch rejects the
             // start.
-            if (string.IsNullOrWhiteSpace(production.Production.JobId) || string.IsNullOrWhiteSpace(production.Production.CorrelationId) || production.ActivationId != activation.ActivationId || production.ProcessStart.Binding.ActivationId != activation.ActivationId || !StringComparer.Ordinal.Equals(production.FlowBindingSnapshotId, snapshot.SnapshotId) || (binding.Channel == StateFlowChannel.Flow && production.FlowId != binding.FlowId))
+            if (string.IsNullOrWhiteSpace(production.Production.JobId) || string.IsNullOrWhiteSpace(production.Production.CorrelationId) || production.ActivationId != activation.ActivationId || production.ProcessStart.Binding.ActivationId != activation.ActivationId || !StringComparer.Ordinal.Equals(production.FlowBindingSnapshotId, snapshot.SnapshotId) || (binding.Channel == StateFlowChannel.EspFlow && production.FlowId != binding.FlowId))
                 return (null, StateFlowRunResult.Fail("生产未启动：本次启动信息与当前作业或配置不一致。"));
         }
         return (new StateBehaviorSelection(activation.ActivationId, snapshot.SnapshotId, binding), null);
@@ -208,7 +209,7 @@ public sealed class StateBehaviorExecutor
         var snapshot = _bindingService.ActiveSnapshot;
         var activation = _activationService.ActiveActivation;
         if (snapshot == null || activation == null) return StateFlowRunResult.Fail("报警处置未执行：机器没有可用的活动配置。");
-        if (!activation.Snapshots.TryGetValue(ConfigurationSnapshotDomain.Flow, out var flowSnapshot) || !StringComparer.Ordinal.Equals(flowSnapshot.SnapshotId, snapshot.SnapshotId) || snapshot.ProjectId != project.Id || !string.Equals(snapshot.ProjectVersion, project.Version, StringComparison.Ordinal))
+        if (!activation.Snapshots.TryGetValue(ConfigurationSnapshotDomain.FlowBinding, out var flowSnapshot) || !StringComparer.Ordinal.Equals(flowSnapshot.SnapshotId, snapshot.SnapshotId) || snapshot.ProjectId != project.Id || !string.Equals(snapshot.ProjectVersion, project.Version, StringComparison.Ordinal))
             return StateFlowRunResult.Fail("报警处置未执行：当前活动配置与流程工程不一致。");
         var flow = project.FindFlow(context.FlowId);
         if (flow == null) return StateFlowRunResult.Fail("报警处置未执行：指定流程不存在。");
@@ -335,7 +336,7 @@ public sealed class StateBehaviorExecutor
     public Task<(bool success, string? error)> ExecuteAsync(
         StateBehaviorSelection selection, EquipmentState state, ProductionStartContext? production,
         OperationCommand command, Guid flowRunId, Func<bool> stopRequested, CancellationToken cancellationToken)
-        => selection.Binding.Channel == StateFlowChannel.Code
+        => selection.Binding.Channel == StateFlowChannel.CodeHandler
             ? ExecuteCodeAsync(selection.Binding, state, production, command, stopRequested, cancellationToken)
             : ExecuteFlowAsync(selection.Binding, production, command, flowRunId, stopRequested, cancellationToken);
 

@@ -159,12 +159,12 @@ internal sealed class StateFlowBindingService : IStateFlowBindingService
 		var machineHash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(machineIdentity)));
 		var result = _activation.Activate(
 			new ConfigurationSnapshotRef(
-				ConfigurationSnapshotDomain.Machine,
+				ConfigurationSnapshotDomain.MachineCatalog,
 				machineHash,
 				machineHash,
 				snapshot.MachineFamilyVersion),
 			new ConfigurationSnapshotRef(
-				ConfigurationSnapshotDomain.StateFlowBinding,
+				ConfigurationSnapshotDomain.FlowBinding,
 				snapshot.SnapshotId,
 				snapshot.SnapshotId,
 				snapshot.ProjectVersion));
@@ -195,7 +195,7 @@ internal sealed class StateFlowBindingService : IStateFlowBindingService
 	}
 
 	/// <summary>
-	/// Restored only when the active activation's StateFlowBinding reference names a stored
+	/// Restored only when the active activation's FlowBinding reference names a stored
 	/// snapshot whose id also equals the reference's content hash.
 	/// </summary>
 	private void RestoreActiveSnapshot()
@@ -216,7 +216,7 @@ internal sealed class StateFlowBindingService : IStateFlowBindingService
 				}
 			}
 			var active = _activation.ActiveActivation;
-			if (active?.Snapshots.TryGetValue(ConfigurationSnapshotDomain.StateFlowBinding,
+			if (active?.Snapshots.TryGetValue(ConfigurationSnapshotDomain.FlowBinding,
 				out var reference) == true &&
 				_snapshots.TryGetValue(reference.SnapshotId, out var snapshot) &&
 				StringComparer.Ordinal.Equals(snapshot.SnapshotId, reference.ContentHash))

@@ -6,6 +6,7 @@ namespace Plugin.Platform.Equipment.Services;
 /// <summary>
 /// 设备状态流程运行记录仓库，协调设备内部文件持久化。
 /// </summary>
+[BRAVANIA.Plugin.SDK.Registration.Singleton]
 public sealed class StateRunJournal
 {
     private const string StateFolder = "equipment";

@@ -1,8 +1,6 @@
 using System.Runtime.CompilerServices;
 using Plugin.Platform.Equipment.CfgCenter;
-using Prism.Regions;
 using BRAVANIA.Equipment.Cfg;
-using BRAVANIA.Shared;
 
 namespace Plugin.Platform.Equipment.ViewModels;
 
