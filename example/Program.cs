@@ -142,6 +142,8 @@ internal sealed class Host(IServiceProvider provider)
 
     private void PrintState()
     {
+        var activation = provider.GetRequiredService<IMachineActivationService>();
+        Console.WriteLine($"  activation: {activation.ActiveActivation?.ActivationId.ToString() ?? "blocked: " + activation.BlockReason}");
         var equipment = System.Equipment;
         Console.WriteLine($"  equipment {equipment.Name}: {equipment.StateMachine.CurrentState}");
         foreach (var station in equipment.Stations)

@@ -38,8 +38,8 @@ public sealed class StateFlowRunner : IStateFlowRunner
     public async Task<StateFlowRunResult> RunResetAsync(CancellationToken cancellationToken)
     {
         await _lifecycle.EnterResettingAsync(cancellationToken).ConfigureAwait(false);
-        var (result, stopped) = await RunStateAsync(EquipmentState.Reset, OperationCommand.Reset, null, cancellationToken).ConfigureAwait(false);
-        if (!stopped)
+        var (result, finish) = await RunStateAsync(EquipmentState.Reset, OperationCommand.Reset, null, cancellationToken).ConfigureAwait(false);
+        if (finish)
         {
             await _lifecycle.FinishResettingAsync(result.Success, CancellationToken.None).ConfigureAwait(false);
             StateFlowResetAlarm.Publish(_alarms, _logger, result);
@@ -51,8 +51,8 @@ public sealed class StateFlowRunner : IStateFlowRunner
     {
         ArgumentNullException.ThrowIfNull(production);
         await _lifecycle.EnterRunningAsync(cancellationToken).ConfigureAwait(false);
-        var (result, stopped) = await RunStateAsync(EquipmentState.Running, OperationCommand.Start, production, cancellationToken).ConfigureAwait(false);
-        if (!stopped)
+        var (result, finish) = await RunStateAsync(EquipmentState.Running, OperationCommand.Start, production, cancellationToken).ConfigureAwait(false);
+        if (finish)
             await _lifecycle.FinishRunningAsync(result.Success, CancellationToken.None).ConfigureAwait(false);
         return result;
     }
@@ -81,29 +81,27 @@ public sealed class StateFlowRunner : IStateFlowRunner
         _executor.RequestAbort();
     }
 
-    private async Task<(StateFlowRunResult Result, bool Stopped)> RunStateAsync(EquipmentState state, OperationCommand command, ProductionStartContext? production, CancellationToken cancellationToken)
+    private async Task<(StateFlowRunResult Result, bool Finish)> RunStateAsync(EquipmentState state, OperationCommand command, ProductionStartContext? production, CancellationToken cancellationToken)
     {
-        _stopRequested = false;
         var rejected = await _executor.VerifyActiveProjectAsync(state, cancellationToken).ConfigureAwait(false);
         var (selection, failure) = rejected is null ? _executor.SelectActiveAction(state, production) : (null, rejected);
         if (selection is null)
-            return (failure!, false);
+            return (failure!, true);
 
-        var record = new StateFlowRunRecord(Guid.NewGuid(), state, selection.Binding.FlowId, StateFlowRunStatus.Running, DateTime.UtcNow);
-        _journal.Update(record);
+        // The record is written inside the owned run, so a run refused because another one owns
+        // the executor leaves the journal and the state machines untouched.
+        var ran = false;
         var result = await _executor.RunOwnedAsync(async token =>
         {
+            ran = true;
+            _stopRequested = false;
+            var record = new StateFlowRunRecord(Guid.NewGuid(), state, selection.Binding.FlowId, StateFlowRunStatus.Running, DateTime.UtcNow);
+            _journal.Update(record);
             var (success, error) = await _executor.ExecuteAsync(selection, state, production, command, record.RunId, () => _stopRequested, token).ConfigureAwait(false);
+            var status = success ? StateFlowRunStatus.Succeeded : _stopRequested ? StateFlowRunStatus.Aborted : StateFlowRunStatus.Faulted;
+            _journal.Update(record with { Status = status, EndedAtUtc = DateTime.UtcNow, Reason = error });
             return success ? StateFlowRunResult.Ok($"动作态 {state} 已完成。") : StateFlowRunResult.Fail(error ?? $"动作态 {state} 执行失败。");
         }, cancellationToken).ConfigureAwait(false);
-
-        var stopped = !result.Success && _stopRequested;
-        _journal.Update(record with
-        {
-            Status = result.Success ? StateFlowRunStatus.Succeeded : stopped ? StateFlowRunStatus.Aborted : StateFlowRunStatus.Faulted,
-            EndedAtUtc = DateTime.UtcNow,
-            Reason = result.Error ?? result.Message
-        });
-        return (result, stopped);
+        return (result, ran && (result.Success || !_stopRequested));
     }
 }
