@@ -144,6 +144,8 @@ internal sealed class Host(IServiceProvider provider)
     {
         var activation = provider.GetRequiredService<IMachineActivationService>();
         Console.WriteLine($"  activation: {activation.ActiveActivation?.ActivationId.ToString() ?? "blocked: " + activation.BlockReason}");
+        var run = provider.GetRequiredService<StateRunJournal>().Current;
+        if (run is not null) Console.WriteLine($"  last run: {run.State} {run.Status} {run.Reason}");
         var equipment = System.Equipment;
         Console.WriteLine($"  equipment {equipment.Name}: {equipment.StateMachine.CurrentState}");
         foreach (var station in equipment.Stations)
