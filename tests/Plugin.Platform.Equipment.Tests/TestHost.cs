@@ -17,7 +17,7 @@ internal sealed class TestHost : IDisposable
     private static readonly string ExampleFolder = FindExampleFolder();
     private readonly ServiceProvider _provider;
 
-    public TestHost(Action<JsonNode>? editMachine = null, Action<JsonNode>? editFlows = null, string? folder = null)
+    public TestHost(Action<JsonNode>? editMachine = null, Action<JsonNode>? editFlows = null, string? folder = null, Action<IServiceCollection>? configure = null)
     {
         Folder = folder ?? Directory.CreateTempSubdirectory("equipment-test-").FullName;
         MachinePath = Path.Combine(Folder, "machine.json");
@@ -30,6 +30,7 @@ internal sealed class TestHost : IDisposable
         var services = new ServiceCollection();
         services.AddBravaniaPlatform(MachinePath, FlowsPath, Path.Combine(Folder, "state"));
         services.AddPlugin(typeof(EquipmentRuntime).Assembly);
+        configure?.Invoke(services);
         services.AddSingleton<Func<HardwareResourceKeyKind, string, object?>>(sp =>
             (kind, name) => sp.GetRequiredService<SimEndpointRegistry>().TryCreate(kind, name, out var endpoint) ? endpoint : null);
         _provider = services.BuildServiceProvider();

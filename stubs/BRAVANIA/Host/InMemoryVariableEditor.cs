@@ -4,7 +4,7 @@ using BRAVANIA.Variable.Models;
 
 namespace BRAVANIA.Host;
 
-/// <summary>Variables in memory: Register adds a path with its default value, Set changes a registered one.</summary>
+/// <summary>Variables in memory: Register adds a new path with its default value, Set changes a registered one.</summary>
 public sealed class InMemoryVariableEditor : IVariableEditor
 {
     private readonly object _gate = new();
@@ -49,7 +49,8 @@ public sealed class InMemoryVariableEditor : IVariableEditor
         ArgumentNullException.ThrowIfNull(definition);
         lock (_gate)
         {
-            _definitions[definition.Path] = definition;
+            if (!_definitions.TryAdd(definition.Path, definition))
+                throw new InvalidOperationException($"变量 '{definition.Path}' 已注册。");
             _values[definition.Path] = definition.DefaultValue;
         }
     }

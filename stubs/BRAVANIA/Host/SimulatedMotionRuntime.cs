@@ -8,7 +8,7 @@ namespace BRAVANIA.Host;
 
 /// <summary>
 /// Simulated cards: one channel per card channel of the motion configuration (keyed by the option's Key,
-/// else the canonical key). Inputs are preset by the host, outputs keep what was written.
+/// else the canonical key). Inputs are preset by the host, outputs keep what was written while the runtime is initialized.
 /// </summary>
 public sealed class SimulatedMotionRuntime : IMotionRuntimeService, IHardwareRuntime
 {
@@ -23,7 +23,7 @@ public sealed class SimulatedMotionRuntime : IMotionRuntimeService, IHardwareRun
             AddRange(HardwareResourceKeyKind.DigitalInput, card.DiCount, card.Di, o => (o.Key, o.Name), i => HardwareResourceKeys.Io("DI", id, i),
                 (o, k, n, i) => new DigitalInput(k, n, id, i, o?.Polarity == SignalPolarity.Nc));
             AddRange(HardwareResourceKeyKind.DigitalOutput, card.DoCount, card.Do, o => (o.Key, o.Name), i => HardwareResourceKeys.Io("DO", id, i),
-                (o, k, n, i) => new DigitalOutput(k, n, id, i, o?.Polarity == SignalPolarity.Nc));
+                (o, k, n, i) => new DigitalOutput(k, n, id, i, o?.Polarity == SignalPolarity.Nc, () => IsInitialized));
             AddRange(HardwareResourceKeyKind.AnalogInput, card.AdCount, card.Ai, o => (o.Key, o.Name), i => HardwareResourceKeys.Io("AI", id, i),
                 (_, k, n, i) => new AnalogInput(k, n, id, i));
             AddRange(HardwareResourceKeyKind.AnalogOutput, card.DaCount, card.Ao, o => (o.Key, o.Name), i => HardwareResourceKeys.Io("AO", id, i),
@@ -109,7 +109,8 @@ public sealed class SimulatedMotionRuntime : IMotionRuntimeService, IHardwareRun
         }
     }
 
-    private sealed class DigitalOutput(string key, string name, int cardId, int index, bool normallyClosed)
+    /// <summary>A write is refused (Set returns false) while the runtime reports not initialized.</summary>
+    private sealed class DigitalOutput(string key, string name, int cardId, int index, bool normallyClosed, Func<bool> online)
         : IDigitalOutput, IDigitalSignalDiagnostics
     {
         private readonly bool _nc = normallyClosed;
@@ -123,6 +124,7 @@ public sealed class SimulatedMotionRuntime : IMotionRuntimeService, IHardwareRun
 
         public bool Set(bool value)
         {
+            if (!online()) return false;
             _level = value != _nc;
             return true;
         }
