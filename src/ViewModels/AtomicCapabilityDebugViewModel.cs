@@ -91,7 +91,7 @@ public sealed class AtomicCapabilityDebugViewModel
     /// Runs one debug command: the item is busy until the command ends, then shows the result's
     /// success and message; an exception counts as a failure with its message.
     /// </summary>
-    public async Task Run(AtomicDeviceItem item, string title, string ownerRef, Func<CancellationToken, ValueTask<EqpCommandResult>> execute)
+    public async void Run(AtomicDeviceItem item, string title, string ownerRef, Func<CancellationToken, ValueTask<EqpCommandResult>> execute)
     {
         item.MarkBusy();
         try
