@@ -64,7 +64,8 @@ public sealed class DevicePartTreeHost : IDevicePartTree
 
     /// <summary>
     /// Parts that already carry a configuration failure are left uninitialized; their issues are in
-    /// the build report. Every other part that fails to initialize adds an error issue.
+    /// the build report. Every other part that fails to initialize adds an error issue, and the
+    /// binding gate alarm follows the resulting report.
     /// </summary>
     public BindingValidationReport InitializeParts()
     {
@@ -83,6 +84,8 @@ public sealed class DevicePartTreeHost : IDevicePartTree
                 issues.Add(new BindingValidationIssue("E6", part.Path, BindingValidationSeverity.Error, "部件初始化失败：" + exception.Message));
             }
         }
-        return new BindingValidationReport(issues);
+        var report = new BindingValidationReport(issues);
+        BindingGateAlarm.Publish(_alarms, _logger, report);
+        return report;
     }
 }

@@ -266,7 +266,7 @@ public sealed class EquipmentStartupTests
     }
 
     [Fact]
-    public async Task Part_failing_to_initialize_adds_an_error_and_fails_start()
+    public async Task Part_failing_to_initialize_adds_an_error_fails_start_and_raises_the_gate_alarm()
     {
         using var host = new TestHost(m =>
         {
@@ -278,5 +278,6 @@ public sealed class EquipmentStartupTests
         var error = await Assert.ThrowsAsync<InvalidOperationException>(host.StartAsync);
 
         Assert.Contains("[E6] P1", error.Message);
+        Assert.Contains(host.Get<InMemoryAlarmSystem>().Active, alarm => alarm.AlarmId == "EQUIPMENT.BINDING.FAILED" && alarm.Message!.Text.Contains("[E6] P1"));
     }
 }
