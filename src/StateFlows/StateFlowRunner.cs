@@ -37,8 +37,7 @@ public sealed class StateFlowRunner : IStateFlowRunner
 
     public async Task<StateFlowRunResult> RunResetAsync(CancellationToken cancellationToken)
     {
-        await _lifecycle.EnterResettingAsync(cancellationToken).ConfigureAwait(false);
-        var (result, finish) = await RunStateAsync(EquipmentState.Reset, OperationCommand.Reset, null, cancellationToken).ConfigureAwait(false);
+        var (result, finish) = await RunStateAsync(EquipmentState.Reset, OperationCommand.Reset, null, _lifecycle.EnterResettingAsync, cancellationToken).ConfigureAwait(false);
         if (finish)
         {
             await _lifecycle.FinishResettingAsync(result.Success, CancellationToken.None).ConfigureAwait(false);
@@ -50,8 +49,7 @@ public sealed class StateFlowRunner : IStateFlowRunner
     public async Task<StateFlowRunResult> RunProductionAsync(ProductionStartContext production, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(production);
-        await _lifecycle.EnterRunningAsync(cancellationToken).ConfigureAwait(false);
-        var (result, finish) = await RunStateAsync(EquipmentState.Running, OperationCommand.Start, production, cancellationToken).ConfigureAwait(false);
+        var (result, finish) = await RunStateAsync(EquipmentState.Running, OperationCommand.Start, production, _lifecycle.EnterRunningAsync, cancellationToken).ConfigureAwait(false);
         if (finish)
             await _lifecycle.FinishRunningAsync(result.Success, CancellationToken.None).ConfigureAwait(false);
         return result;
@@ -59,8 +57,9 @@ public sealed class StateFlowRunner : IStateFlowRunner
 
     public async Task PauseProductionAsync(CancellationToken cancellationToken)
     {
-        await _executor.PauseAsync().ConfigureAwait(false);
         await _lifecycle.PauseRunningAsync(cancellationToken).ConfigureAwait(false);
+        if (_lifecycle.GetCurrentState() == EquipmentState.Paused)
+            await _executor.PauseAsync().ConfigureAwait(false);
     }
 
     public async Task ResumeProductionAsync(CancellationToken cancellationToken)
@@ -78,23 +77,28 @@ public sealed class StateFlowRunner : IStateFlowRunner
     public void RequestAbort()
     {
         _stopRequested = true;
-        _executor.RequestAbort();
+        _executor.RequestAbort(() => _lifecycle.StopAsync());
     }
 
-    private async Task<(StateFlowRunResult Result, bool Finish)> RunStateAsync(EquipmentState state, OperationCommand command, ProductionStartContext? production, CancellationToken cancellationToken)
+    private async Task<(StateFlowRunResult Result, bool Finish)> RunStateAsync(EquipmentState state, OperationCommand command, ProductionStartContext? production, Func<CancellationToken, Task> enter, CancellationToken cancellationToken)
     {
-        var rejected = await _executor.VerifyActiveProjectAsync(state, cancellationToken).ConfigureAwait(false);
-        var (selection, failure) = rejected is null ? _executor.SelectActiveAction(state, production) : (null, rejected);
-        if (selection is null)
-            return (failure!, true);
-
-        // The record is written inside the owned run, so a run refused because another one owns
-        // the executor leaves the journal and the state machines untouched.
-        var ran = false;
+        // The lifecycle is entered and the record written inside the owned run, so a run refused
+        // because another one owns the executor leaves the journal and the state machines
+        // untouched; so does an equipment that the enter could not move into the state.
+        var entered = false;
         var result = await _executor.RunOwnedAsync(async token =>
         {
-            ran = true;
             _stopRequested = false;
+            await enter(token).ConfigureAwait(false);
+            var current = _lifecycle.GetCurrentState();
+            if (current != state)
+                return StateFlowRunResult.Fail($"设备当前状态为 {current}，无法进入动作态 {state}。");
+            entered = true;
+            var rejected = await _executor.VerifyActiveProjectAsync(state, token).ConfigureAwait(false);
+            var (selection, failure) = rejected is null ? _executor.SelectActiveAction(state, production) : (null, rejected);
+            if (selection is null)
+                return failure!;
+
             var record = new StateFlowRunRecord(Guid.NewGuid(), state, selection.Binding.FlowId, StateFlowRunStatus.Running, DateTime.UtcNow);
             _journal.Update(record);
             var (success, error) = await _executor.ExecuteAsync(selection, state, production, command, record.RunId, () => _stopRequested, token).ConfigureAwait(false);
@@ -102,6 +106,6 @@ public sealed class StateFlowRunner : IStateFlowRunner
             _journal.Update(record with { Status = status, EndedAtUtc = DateTime.UtcNow, Reason = error });
             return success ? StateFlowRunResult.Ok($"动作态 {state} 已完成。") : StateFlowRunResult.Fail(error ?? $"动作态 {state} 执行失败。");
         }, cancellationToken).ConfigureAwait(false);
-        return (result, ran && (result.Success || !_stopRequested));
+        return (result, entered && (result.Success || !_stopRequested));
     }
 }

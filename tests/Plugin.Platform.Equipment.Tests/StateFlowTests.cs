@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using BRAVANIA.Equipment.Abstractions;
 using BRAVANIA.Equipment.States;
 using BRAVANIA.Flow.Abstractions;
 using BRAVANIA.Flow.Models;
@@ -86,6 +87,61 @@ public sealed class StateFlowTests
         Assert.False((await run.WaitAsync(TimeSpan.FromSeconds(5))).Success);
         Assert.Equal(EquipmentState.Aborted, State(host));
         Assert.Equal(StateFlowRunStatus.Aborted, host.Get<StateRunJournal>().Current?.Status);
+    }
+
+    [Fact]
+    public async Task Production_IsRefusedWhileFaulted_RunningNoFlowAndWritingNoRecord()
+    {
+        using var host = await ReadyHostAsync();
+        host.Get<EquipmentRuntime>().ReportFault(null, AbortReason.StationFaulted);
+
+        var refused = await host.Get<IStateFlowRunner>().RunProductionAsync(StartContext(host), default);
+        Assert.Contains("设备当前状态为 Faulted", refused.Error);
+        Assert.Equal(EquipmentState.Faulted, State(host));
+        Assert.Equal(["Startup"], host.Get<SimulatedFlowSystem>().History);
+        Assert.Null(host.Get<StateRunJournal>().Current);
+    }
+
+    [Fact]
+    public async Task Reset_RefusedWhileProductionRuns_LeavesTheFaultedEquipmentAsItWas()
+    {
+        using var host = await ReadyHostAsync(SetFlow("Running", "durationMs", 30_000));
+        var runner = host.Get<IStateFlowRunner>();
+        var run = runner.RunProductionAsync(StartContext(host), default);
+        host.Get<EquipmentRuntime>().ReportFault(null, AbortReason.StationFaulted);
+
+        Assert.Contains("已有设备动作正在运行或停止", (await runner.RunResetAsync(default)).Error);
+        Assert.Equal(EquipmentState.Faulted, State(host));
+        await runner.StopProductionAsync(default);
+        await run.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task PauseWhileIdle_LeavesTheFlowEngineFree_SoTheNextProductionCompletes()
+    {
+        using var host = await ReadyHostAsync(SetFlow("Running", "durationMs", 50));
+        var runner = host.Get<IStateFlowRunner>();
+        await runner.PauseProductionAsync(default);
+        Assert.Equal(EquipmentState.Idle, State(host));
+
+        Assert.True((await runner.RunProductionAsync(StartContext(host), default).WaitAsync(TimeSpan.FromSeconds(5))).Success);
+        Assert.Equal(EquipmentState.Idle, State(host));
+    }
+
+    [Fact]
+    public async Task EmergencyStopDuringProduction_StopsTheStations_AndTheNextResetReturnsEveryLevelToIdle()
+    {
+        using var host = await ReadyHostAsync(SetFlow("Running", "durationMs", 30_000));
+        var runner = host.Get<IStateFlowRunner>();
+        var run = runner.RunProductionAsync(StartContext(host), default);
+        host.Get<EquipmentRuntime>().ReportEmergencyStop();
+
+        Assert.False((await run.WaitAsync(TimeSpan.FromSeconds(5))).Success);
+        Assert.True(SpinWait.SpinUntil(() => !Levels(host).Contains(EquipmentState.Running), 5000));
+        Assert.Equal(EquipmentState.Faulted, State(host));
+        // The stop lets go of the executor just after the stations have moved.
+        for (var tries = 0; tries < 50 && !(await runner.RunResetAsync(default)).Success; tries++) await Task.Delay(20);
+        Assert.All(Levels(host), level => Assert.Equal(EquipmentState.Idle, level));
     }
 
     [Fact]
@@ -304,6 +360,12 @@ public sealed class StateFlowTests
     }
 
     private static EquipmentState State(TestHost host) => host.Get<IEqpStateFlowLifecycle>().GetCurrentState();
+
+    private static IEnumerable<EquipmentState> Levels(TestHost host)
+    {
+        var equipment = host.Get<IEquipmentSystem>().Equipment;
+        return equipment.Stations.SelectMany(s => s.Modules.Select(m => m.StateMachine.CurrentState).Append(s.StateMachine.CurrentState)).Append(equipment.StateMachine.CurrentState).ToList();
+    }
 
     private static StateFlowProjectDescriptor Describe(TestHost host)
     {
