@@ -238,9 +238,9 @@ public sealed class EquipmentRuntime : IEqpStateFlowLifecycle, IDisposable
         EnsureInitialized();
         EnsureCanExecute(OperationCommand.Start);
 
-        TryFire(Current.StateMachine, "Start");
-        foreach (var st in Current.Stations)
-            TryFire(st.StateMachine, "Start");
+        if (TryFire(Current.StateMachine, "Start"))
+            foreach (var st in Current.Stations)
+                TryFire(st.StateMachine, "Start");
         RaiseStateChanged();
         return Task.CompletedTask;
     }

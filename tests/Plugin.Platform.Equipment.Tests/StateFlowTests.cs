@@ -98,6 +98,7 @@ public sealed class StateFlowTests
         var refused = await host.Get<IStateFlowRunner>().RunProductionAsync(StartContext(host), default);
         Assert.Contains("设备当前状态为 Faulted", refused.Error);
         Assert.Equal(EquipmentState.Faulted, State(host));
+        Assert.DoesNotContain(EquipmentState.Running, Levels(host));
         Assert.Equal(["Startup"], host.Get<SimulatedFlowSystem>().History);
         Assert.Null(host.Get<StateRunJournal>().Current);
     }
