@@ -103,7 +103,7 @@ internal static class HardwareEndpointCatalog
         if (channel.Metadata is not null)
         {
             // Metadata Host and Port take precedence; the connection string is parsed only when no
-            // host came from metadata.
+            // host came from metadata, and gives the port only when metadata gave none.
             if (channel.Metadata.TryGetValue("Host", out var configuredHost)) host = configuredHost ?? string.Empty;
             channel.Metadata.TryGetValue("Port", out var configuredPort);
             // An unparsable or missing Port leaves port at zero.
@@ -114,7 +114,7 @@ internal static class HardwareEndpointCatalog
         if (host.Length == 0 && raw.Length > 0)
         {
             if (!raw.Contains("://", StringComparison.Ordinal)) raw = "tcp://" + raw;
-            if (Uri.TryCreate(raw, UriKind.Absolute, out var uri)) { host = uri.Host; port = uri.Port; }
+            if (Uri.TryCreate(raw, UriKind.Absolute, out var uri)) { host = uri.Host; if (port <= 0) port = uri.Port; }
         }
     }
 

@@ -139,13 +139,15 @@ public sealed class EngineeringTests
     [Fact]
     public void Endpoints_Tcp_SortedByKeyWithHostAndPort()
     {
-        using var host = new TestHost(editMachine: m => m["communication"]!["channels"]!.AsArray().Add(JsonNode.Parse("""
-            { "key": "aux", "name": "Aux", "connectionString": "tcp://10.0.0.2:9000" }
-            """)));
+        using var host = new TestHost(editMachine: m =>
+        {
+            m["communication"]!["channels"]!.AsArray().Add(JsonNode.Parse("""{ "key": "aux", "name": "Aux", "connectionString": "tcp://10.0.0.2:9000" }"""));
+            m["communication"]!["channels"]!.AsArray().Add(JsonNode.Parse("""{ "key": "bare", "connectionString": "10.0.0.3", "metadata": { "Port": "502" } }"""));
+        });
 
         var endpoints = HardwareEndpointCatalog.Build(host.Get<IActiveMachineDefinition>().Capture(), " tcp ");
 
-        Assert.Equal([("aux", "10.0.0.2", (int?)9000), ("Rf1", "127.0.0.1", 5025)],
+        Assert.Equal([("aux", "10.0.0.2", (int?)9000), ("bare", "10.0.0.3", 502), ("Rf1", "127.0.0.1", 5025)],
             endpoints.Select(e => (e.ResourceKey, e.ConnectionAddress, e.ConnectionPort)));
     }
 
