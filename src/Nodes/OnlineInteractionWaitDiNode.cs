@@ -102,18 +102,19 @@ public sealed class OnlineInteractionWaitDiNode : FlowNodeBase
     {
         // A non-positive timeout waits without a deadline; only cancellation ends the loop then.
         var deadline = timeoutMs <= 0 ? DateTime.MaxValue : DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        var seenInactive = false;
+        var seenOpposite = false;
         while (DateTime.UtcNow < deadline)
         {
             ct.ThrowIfCancellationRequested();
             var active = await Task.Run(input.Read, ct).ConfigureAwait(false);
-            // Read returns the logical active state, so an inactive reading must be seen first; an
-            // input already active at the start does not count as a pulse.
-            if (!active)
+            // Read returns the logical active state, so a reading opposite to the expected value
+            // must be seen first; an input already at the expected value at the start does not
+            // count as a pulse.
+            if (active != expected)
             {
-                seenInactive = true;
+                seenOpposite = true;
             }
-            else if (seenInactive && active == expected)
+            else if (seenOpposite)
             {
                 return true;
             }

@@ -125,18 +125,20 @@ public sealed class OnlineInteractionTests
         Assert.True((await wait).Success);
     }
 
-    [Fact]
-    public async Task Pulse_wait_needs_the_input_to_go_off_and_on_again()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Pulse_wait_needs_the_input_to_leave_the_expected_value_and_come_back(bool expected)
     {
         using var host = Host(mode: "Pulse");
-        Di(host, true);
+        Di(host, expected);
 
-        var wait = WaitDi(host, Key);
+        var wait = WaitDi(host, Key, expected);
         await Task.Delay(150);
         Assert.False(wait.IsCompleted);
-        Di(host, false);
+        Di(host, !expected);
         await Task.Delay(200);
-        Di(host, true);
+        Di(host, expected);
 
         Assert.True((await wait).Success);
     }
