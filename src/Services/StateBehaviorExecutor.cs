@@ -91,9 +91,9 @@ public sealed class StateBehaviorExecutor
         // never mixed.
         if (!activation.Snapshots.TryGetValue(ConfigurationSnapshotDomain.FlowBinding, out var flowSnapshot) || !StringComparer.Ordinal.Equals(flowSnapshot.SnapshotId, snapshot.SnapshotId))
             return (null, StateFlowRunResult.Fail("设备动作未启动：活动配置与流程绑定不一致，禁止混用。"));
-        // The binding snapshot must have been built for the loaded project id and exact version; a
+        // The binding snapshot must have been built for the loaded project id and trimmed version; a
         // reloaded or edited project invalidates it until bindings are applied again.
-        if (snapshot.ProjectId != descriptor.ProjectId || !string.Equals(snapshot.ProjectVersion, descriptor.ProjectVersion, StringComparison.Ordinal))
+        if (snapshot.ProjectId != descriptor.ProjectId || !string.Equals(snapshot.ProjectVersion, descriptor.ProjectVersion.Trim(), StringComparison.Ordinal))
             return (null, StateFlowRunResult.Fail("活动状态流程绑定与当前工程版本不一致，请重新应用配置。"));
         if (!snapshot.FlowSlots.TryGetValue(state, out var binding))
             return (null, StateFlowRunResult.Fail($"动作态 {state} 缺少入口流程绑定。"));
@@ -209,7 +209,7 @@ public sealed class StateBehaviorExecutor
         var snapshot = _bindingService.ActiveSnapshot;
         var activation = _activationService.ActiveActivation;
         if (snapshot == null || activation == null) return StateFlowRunResult.Fail("报警处置未执行：机器没有可用的活动配置。");
-        if (!activation.Snapshots.TryGetValue(ConfigurationSnapshotDomain.FlowBinding, out var flowSnapshot) || !StringComparer.Ordinal.Equals(flowSnapshot.SnapshotId, snapshot.SnapshotId) || snapshot.ProjectId != project.Id || !string.Equals(snapshot.ProjectVersion, project.Version, StringComparison.Ordinal))
+        if (!activation.Snapshots.TryGetValue(ConfigurationSnapshotDomain.FlowBinding, out var flowSnapshot) || !StringComparer.Ordinal.Equals(flowSnapshot.SnapshotId, snapshot.SnapshotId) || snapshot.ProjectId != project.Id || !string.Equals(snapshot.ProjectVersion, project.Version.Trim(), StringComparison.Ordinal))
             return StateFlowRunResult.Fail("报警处置未执行：当前活动配置与流程工程不一致。");
         var flow = project.FindFlow(context.FlowId);
         if (flow == null) return StateFlowRunResult.Fail("报警处置未执行：指定流程不存在。");

@@ -54,8 +54,8 @@ internal sealed class StateFlowBindingService : IStateFlowBindingService
 		ArgumentNullException.ThrowIfNull(storage);
 		_json = json ?? throw new ArgumentNullException(nameof(json));
 		_snapshotPath = storage.GetStatePath("configuration", "flow-binding-snapshots.json");
-		// Runs during construction, so a missing, unreadable or inconsistent snapshot file leaves
-		// the service with no active snapshot rather than failing startup.
+		// Runs during construction, so a missing or unreadable snapshot file leaves the service
+		// with no active snapshot rather than failing startup.
 		RestoreActiveSnapshot();
 	}
 
@@ -208,10 +208,10 @@ internal sealed class StateFlowBindingService : IStateFlowBindingService
 					throw new InvalidDataException("FlowBinding 快照文件无法读取。");
 				foreach (var (key, value) in stored)
 				{
-					// Each entry's key must equal its own SnapshotId; one mismatch or null value
-					// discards the whole file through the catch below.
+					// Each entry's key must equal its own SnapshotId; a mismatched or null entry is
+					// skipped, so the others are kept and written back by a later PersistCandidate.
 					if (value is null || !StringComparer.Ordinal.Equals(key, value.SnapshotId))
-						throw new InvalidDataException("FlowBinding 快照标识不一致。");
+						continue;
 					_snapshots[key] = value;
 				}
 			}
@@ -317,9 +317,8 @@ internal sealed class StateFlowBindingService : IStateFlowBindingService
 		}
 		if (binding.ProjectId != project.ProjectId)
 			errors.Add($"动作态 {state} 的 ProjectId 与当前工程不一致。");
-		// Ordinal comparison against the untrimmed project version, while bindings are stored
-		// trimmed; a project version with spaces fails here.
-		if (!string.Equals(binding.ProjectVersion, project.ProjectVersion, StringComparison.Ordinal))
+		// Ordinal comparison against the trimmed project version, as bindings are stored trimmed.
+		if (!string.Equals(binding.ProjectVersion, project.ProjectVersion.Trim(), StringComparison.Ordinal))
 			errors.Add($"动作态 {state} 的 ProjectVersion 与当前工程不一致。");
 		if (binding.FlowId == Guid.Empty || !project.Flows.ContainsKey(binding.FlowId))
 			errors.Add($"动作态 {state} 引用的 FlowId {binding.FlowId:D} 不存在。");

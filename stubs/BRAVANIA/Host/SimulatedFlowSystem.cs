@@ -28,7 +28,7 @@ public sealed class SimulatedFlowSystem(IFlowProjectHost host, ILogService log) 
         cancellationToken.ThrowIfCancellationRequested();
         var project = host.CurrentProject;
         if (project is null) return FlowResult.Fail("未加载流程工程。");
-        if (project.Id != request.ProjectId || !string.Equals(project.Version, request.ProjectVersion, StringComparison.Ordinal))
+        if (project.Id != request.ProjectId || !string.Equals(project.Version.Trim(), request.ProjectVersion.Trim(), StringComparison.Ordinal))
             return FlowResult.Fail($"流程工程不一致：请求 {request.ProjectId:D} v{request.ProjectVersion}，已加载 {project.Id:D} v{project.Version}。");
         var flow = project.FindFlow(request.FlowId);
         if (flow is null) return FlowResult.Fail($"流程 {request.FlowId:D} 不存在。");
