@@ -301,6 +301,9 @@ public sealed class PartTreeBuilder
     private static void RegisterUsageCounters(PartBase part, IHardwareUsageRecorder? recorder)
     {
         if (recorder is null) return;
+        // Every profile is checked before any counter is registered, so a part dropped for a bad
+        // due count leaves no counter behind.
+        var definitions = new List<HardwareUsageCounterDefinition>();
         foreach (PartUsageCounterProfile profile in part.UsageCounters)
         {
             if (string.IsNullOrWhiteSpace(profile.OperationKey)) continue;
@@ -316,7 +319,7 @@ public sealed class PartTreeBuilder
             }
             if (due <= 0) continue;
             string operation = profile.OperationKey.Trim();
-            recorder.Register(new HardwareUsageCounterDefinition(
+            definitions.Add(new HardwareUsageCounterDefinition(
                 ("part." + part.Path + "." + operation).ToLowerInvariant(),
                 part.Path,
                 part.DisplayName,
@@ -325,6 +328,8 @@ public sealed class PartTreeBuilder
                 due,
                 profile.WarnRatio));
         }
+        foreach (HardwareUsageCounterDefinition definition in definitions)
+            recorder.Register(definition);
     }
 
     /// <summary>

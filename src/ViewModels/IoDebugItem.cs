@@ -51,9 +51,9 @@ public sealed class IoDebugItem : ObservableObject
     /// <summary>当前端口是否可读取</summary>
     public bool IsAvailable { get => _isAvailable; private set { if (SetProperty(ref _isAvailable, value)) OnPropertyChanged(nameof(LevelText)); } }
     /// <summary>高低电平文本</summary>
-    public string LevelText => IsAvailable ? IsLevelHigh ? "高" : "低" : ValueText;
+    public string LevelText => IsAvailable && _handle is IDigitalInput or IDigitalOutput ? IsLevelHigh ? "高" : "低" : ValueText;
     /// <summary>展示值</summary>
-    public string ValueText { get => _valueText; private set => SetProperty(ref _valueText, value); }
+    public string ValueText { get => _valueText; private set { if (SetProperty(ref _valueText, value)) OnPropertyChanged(nameof(LevelText)); } }
 
     /// <summary>读取端口并刷新展示值</summary>
     public void NotifyFeedback()
@@ -77,8 +77,7 @@ public sealed class IoDebugItem : ObservableObject
                     ValueText = IsActive ? "有效" : "无效";
                     break;
                 case IAnalogInput ai:
-                    // Analog rows set availability but never the level, so LevelText shows "高" or
-                    // "低" from a stale level flag rather than the value.
+                    // Analog rows have no level, so LevelText shows the value.
                     IsAvailable = true;
                     ValueText = ai.Read().ToString("F3");
                     break;
