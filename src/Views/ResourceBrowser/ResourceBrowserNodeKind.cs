@@ -6,8 +6,6 @@ using Plugin.Platform.Equipment.ViewModels;
 
 namespace Plugin.Platform.Equipment.Views.ResourceBrowser;
 
-// ── Node Kind ───────────────────
-
 public enum ResourceBrowserNodeKind
 {
     /// <summary>
