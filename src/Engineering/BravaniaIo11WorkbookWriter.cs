@@ -269,7 +269,7 @@ internal static class BravaniaIo11WorkbookWriter
             selectedPartPorts = equipment.GetRequiredPart(partPath).Ports;
         }
 
-        var matchedBindingPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var matchedPortKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var resource in module.HardwareResources)
         {
             if (resource.Kind == HardwareResourceKeyKind.Axis)
@@ -308,14 +308,14 @@ internal static class BravaniaIo11WorkbookWriter
             {
                 var portKey = port.Key;
                 portBindings.Add($"{category}: {resourceName} [{portKey}] ({wireAddress})");
-                matchedBindingPaths.Add(port.Key);
+                matchedPortKeys.Add(port.Key);
             }
         }
 
         // Every port of the selected part must be bound to one of this module's resources; any
         // leftover port aborts the whole export with InvalidDataException, so nothing is written
         // for a partial mapping.
-        var unmatchedBinding = selectedPartPorts.FirstOrDefault(entry => !matchedBindingPaths.Contains(entry.Key));
+        var unmatchedBinding = selectedPartPorts.FirstOrDefault(entry => !matchedPortKeys.Contains(entry.Key));
         if (unmatchedBinding is not null)
         {
             throw new InvalidDataException(

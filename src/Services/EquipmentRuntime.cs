@@ -31,7 +31,7 @@ public sealed class EquipmentRuntime : IEqpStateFlowLifecycle, IDisposable
     private readonly IOperationGate _operationPolicyService;
     private readonly IEmergencyStopActuator _emergencyStopActuator;
     private readonly IEmergencyStopLatch _emergencyStopLatch;
-    private readonly Lazy<IStateFlowRunner> _flowSystem;
+    private readonly Lazy<IStateFlowRunner> _flowRunner;
     private readonly ILogService? _logger;
     private readonly IEventAggregator? _eventBus;
 
@@ -51,7 +51,7 @@ public sealed class EquipmentRuntime : IEqpStateFlowLifecycle, IDisposable
         EqpModelBuilder builder,
         IEmergencyStopActuator emergencyStopActuator,
         IEmergencyStopLatch emergencyStopLatch,
-        Lazy<IStateFlowRunner> flowSystem,
+        Lazy<IStateFlowRunner> flowRunner,
         IOperationGate operationPolicyService,
         ILogService? logger = null,
         IEventAggregator? eventBus = null)
@@ -64,7 +64,7 @@ public sealed class EquipmentRuntime : IEqpStateFlowLifecycle, IDisposable
             emergencyStopActuator ?? throw new ArgumentNullException(nameof(emergencyStopActuator));
         _emergencyStopLatch =
             emergencyStopLatch ?? throw new ArgumentNullException(nameof(emergencyStopLatch));
-        _flowSystem = flowSystem ?? throw new ArgumentNullException(nameof(flowSystem));
+        _flowRunner = flowRunner ?? throw new ArgumentNullException(nameof(flowRunner));
         _logger = logger;
         _eventBus = eventBus;
         _pointSetAppliedSubscription = _eventBus?.GetEvent<PubSubEvent<PointSetAppliedEvent>>().Subscribe(OnPointSetApplied);
@@ -359,7 +359,7 @@ public sealed class EquipmentRuntime : IEqpStateFlowLifecycle, IDisposable
         RaiseStateChanged(AbortReason.EmergencyStop);
         // A registered flow runner is required here. Its absence throws only after the stop has
         // already been latched and actuated.
-        var flow = _flowSystem.Value ?? throw new InvalidOperationException("流程系统未注册，无法中止运行中的流程。");
+        var flow = _flowRunner.Value ?? throw new InvalidOperationException("流程系统未注册，无法中止运行中的流程。");
         flow.RequestAbort();
     }
 
@@ -449,10 +449,10 @@ public sealed class EquipmentRuntime : IEqpStateFlowLifecycle, IDisposable
                 break;
 
             case SafetyDecision.Pause:
-                return _flowSystem.Value.PauseProductionAsync(cancellationToken);
+                return _flowRunner.Value.PauseProductionAsync(cancellationToken);
 
             case SafetyDecision.Stop:
-                return _flowSystem.Value.StopProductionAsync(cancellationToken);
+                return _flowRunner.Value.StopProductionAsync(cancellationToken);
 
             case SafetyDecision.Fault:
                 ReportFault(stationKey: null, AbortReason.SafetyViolation);

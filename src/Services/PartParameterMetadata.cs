@@ -61,9 +61,9 @@ internal static class PartParameterMetadata
     /// </summary>
     private static PartParameterDefinition[] Discover(Type partType) =>
         partType.GetProperties(BindingFlags.Instance | BindingFlags.Public)
-            .Select(property => (property, customAttribute: property.GetCustomAttribute<DefaultValueAttribute>()))
-            .Where(item => item.customAttribute is not null && item.property.GetSetMethod(nonPublic: true) is not null && IsSupported(item.property.PropertyType))
-            .Select(item => CreateDefinition(item.property, item.customAttribute!))
+            .Select(property => (property, defaultAttribute: property.GetCustomAttribute<DefaultValueAttribute>()))
+            .Where(item => item.defaultAttribute is not null && item.property.GetSetMethod(nonPublic: true) is not null && IsSupported(item.property.PropertyType))
+            .Select(item => CreateDefinition(item.property, item.defaultAttribute!))
             .OrderBy(definition => definition.GroupName, StringComparer.CurrentCultureIgnoreCase)
             .ThenBy(definition => definition.Order)
             .ThenBy(definition => definition.DisplayName, StringComparer.CurrentCultureIgnoreCase)

@@ -63,9 +63,9 @@ public sealed class PartTreeBuilder
         // module, declared earlier or later.
         foreach ((string partPath, PartDecl declaration) in equipment.EnumerateParts())
         {
-            if (!types.TryGet(declaration.Type, out PartTypeDescriptor d))
+            if (!types.TryGet(declaration.Type, out PartTypeDescriptor descriptor))
                 continue;
-            foreach (PartParameterDefinition definition in PartParameterMetadata.GetDefinitions(d.ClrType))
+            foreach (PartParameterDefinition definition in PartParameterMetadata.GetDefinitions(descriptor.ClrType))
             {
                 if (definition.Reference is null)
                     continue;
@@ -134,8 +134,8 @@ public sealed class PartTreeBuilder
                 // The lookup's own message is passed through as the issue text.
                 return exception.Message;
             }
-            if (!types.TryGet(target.Type, out PartTypeDescriptor d) ||
-                !reference.Capability.IsAssignableFrom(d.ClrType))
+            if (!types.TryGet(target.Type, out PartTypeDescriptor descriptor) ||
+                !reference.Capability.IsAssignableFrom(descriptor.ClrType))
                 return $"部件 {path} 不能提供 {reference.Capability.Name} 能力。";
         }
         return null;
