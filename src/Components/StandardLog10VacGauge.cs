@@ -21,8 +21,7 @@ public sealed class StandardLog10VacGauge : PartBase, IVacGauge
     /// </summary>
     protected override void OnInitialize()
     {
-        var signal = Hardware.GetAnalogInput(GetPortKey(nameof(Signal)));
-        Signal = signal;
+        Signal = Hardware.GetAnalogInput(GetPortKey(nameof(Signal)));
     }
 
     /// <summary>

@@ -24,8 +24,7 @@ public sealed class StandardVacGauge : PartBase, IVacGauge
     /// </summary>
     protected override void OnInitialize()
     {
-        var signal = Hardware.GetAnalogInput(GetPortKey(nameof(Signal)));
-        Signal = signal;
+        Signal = Hardware.GetAnalogInput(GetPortKey(nameof(Signal)));
     }
 
     /// <summary>
@@ -46,8 +45,7 @@ public sealed class StandardVacGauge : PartBase, IVacGauge
     {
         get
         {
-            var raw = Raw;
-            var pressurePascal = raw * _scale + _offset;
+            var pressurePascal = Raw * _scale + _offset;
 
             // A NaN or infinite reading, or a negative result from the offset, makes the getter
             // throw instead of returning an unusable pressure.

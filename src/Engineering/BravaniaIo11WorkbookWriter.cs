@@ -306,8 +306,7 @@ internal static class BravaniaIo11WorkbookWriter
             // once per matching port.
             foreach (var port in matchingPorts)
             {
-                var portKey = port.Key;
-                portBindings.Add($"{category}: {resourceName} [{portKey}] ({wireAddress})");
+                portBindings.Add($"{category}: {resourceName} [{port.Key}] ({wireAddress})");
                 matchedPortKeys.Add(port.Key);
             }
         }

@@ -52,18 +52,17 @@ public sealed class OnlineInteractionWaitDiNode : FlowNodeBase
             if (string.IsNullOrWhiteSpace(DiKey))
                 return Failure("联机等待未开始：未选择输入点，命令未下发。");
 
-            var options = _options;
             var input = RequireEndpoints().Di(DiKey.Trim());
             // An override of 0 means use the configured timeout: PulseWaitTimeoutMs in Pulse mode,
             // otherwise a fixed 5000 ms.
-            var timeoutMs = TimeoutMs > 0 ? TimeoutMs : ResolveTimeout(options);
+            var timeoutMs = TimeoutMs > 0 ? TimeoutMs : ResolveTimeout(_options);
 
             // The mode match ignores case; any value other than "Pulse" falls back to level
             // waiting.
-            var isPulse = string.Equals(options.MaterialRequestMode, "Pulse", StringComparison.OrdinalIgnoreCase);
+            var isPulse = string.Equals(_options.MaterialRequestMode, "Pulse", StringComparison.OrdinalIgnoreCase);
 
             Logger?.Debug(
-                $"联机 WaitDI {input.Name} [{input.Key}] mode={options.MaterialRequestMode} timeout={timeoutMs}ms");
+                $"联机 WaitDI {input.Name} [{input.Key}] mode={_options.MaterialRequestMode} timeout={timeoutMs}ms");
 
             if (isPulse)
             {

@@ -64,11 +64,8 @@ public sealed class EquipmentSystem : IEquipmentSystem, IDisposable
         if (string.IsNullOrWhiteSpace(key) || !IsInitialized)
             return false;
         // Station keys match case-insensitively; with duplicate keys the first in list order wins.
-        var result = Equipment.Stations.FirstOrDefault(item => string.Equals(item.Key, key, StringComparison.OrdinalIgnoreCase));
-        if (result is null)
-            return false;
-        station = result;
-        return true;
+        station = Equipment.Stations.FirstOrDefault(item => string.Equals(item.Key, key, StringComparison.OrdinalIgnoreCase));
+        return station is not null;
     }
 
     public IPart GetPart(string path)
@@ -80,23 +77,18 @@ public sealed class EquipmentSystem : IEquipmentSystem, IDisposable
 
     public bool TryGetPart(string path, out IPart? part)
     {
-        part = null;
-        var result = _partTree.Tree.Find(path);
-        if (result is null)
-            return false;
-        part = result;
-        return true;
+        part = _partTree.Tree.Find(path);
+        return part is not null;
     }
 
     public IReadOnlyList<IPart> FindParts(string pathPrefix)
     {
         // A blank prefix returns every part in the tree.
         if (string.IsNullOrWhiteSpace(pathPrefix))
-            return _partTree.Tree.All().Cast<IPart>().ToList();
+            return _partTree.Tree.All().ToList();
 
         return _partTree.Tree.All()
             .Where(item => item.Path.StartsWith(pathPrefix.Trim(), StringComparison.OrdinalIgnoreCase))
-            .Cast<IPart>()
             .ToList();
     }
 

@@ -325,8 +325,7 @@ public sealed class StateBehaviorExecutor
     /// </summary>
     public void RequestAbort(Func<Task>? onStopped = null)
     {
-        var stop = StopAsync(onStopped);
-        stop.ContinueWith(
+        StopAsync(onStopped).ContinueWith(
             task => _logger.Error("急停后的流程中止请求失败。", task.Exception),
             CancellationToken.None,
             TaskContinuationOptions.OnlyOnFaulted,

@@ -363,7 +363,6 @@ internal sealed class StateFlowBindingService : IStateFlowBindingService
 				.Append(binding.CodeHandlerKey ?? string.Empty).Append(':')
 				.Append(binding.Required).Append(':')
 				.Append(binding.Source);
-		var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString())));
-		return hash;
+		return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(builder.ToString())));
 	}
 }
