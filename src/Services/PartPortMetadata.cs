@@ -28,7 +28,7 @@ internal static class PartPortMetadata
         var results = new List<PartPortDefinition>();
         // Only public instance properties are scanned; any property whose type matches a hardware
         // interface becomes a port.
-        foreach (var property in type.GetProperties(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
+        foreach (var property in type.GetProperties(BindingFlags.Instance | BindingFlags.Public))
         {
             if (TryGetKind(property.PropertyType, out var kind))
             {

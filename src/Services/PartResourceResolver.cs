@@ -1,5 +1,6 @@
 using BRAVANIA.Equipment.Parts;
 using BRAVANIA.Core.Resources;
+using BRAVANIA.Plugin.SDK.Registration;
 
 namespace Plugin.Platform.Equipment.Services;
 
@@ -8,7 +9,7 @@ namespace Plugin.Platform.Equipment.Services;
 /// 通过 IDevicePartTree 动态获取部件，
 /// 不依赖启动时快照，支持机台切换。
 /// </summary>
-[BRAVANIA.Plugin.SDK.Registration.Singleton<IResourceResolver<PartBase>>]
+[Singleton<IResourceResolver<PartBase>>]
 internal sealed class PartResourceResolver : IResourceResolver<PartBase>
 {
     private readonly IDevicePartTree _deviceTree;

@@ -24,7 +24,7 @@ public sealed class PartTreeBuilder
     {
         var issues = new List<BindingValidationIssue>();
         // Paths are compared without case, so "Arm.Grip" and "arm.grip" count as the same part.
-        var paths = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Maps a non-shareable hardware resource (kind plus upper-cased key) to the first port
         // path that claimed it. It spans all stations and modules, so a clash is caught even
         // across modules.
@@ -93,15 +93,15 @@ public sealed class PartTreeBuilder
             foreach (BindingValidationIssue issue in issues)
             {
                 if (issue.Severity == BindingValidationSeverity.Error &&
-                    (string.Equals(issue.Path, node.Path, System.StringComparison.OrdinalIgnoreCase) ||
-                     issue.Path.StartsWith(node.Path + ".", System.StringComparison.OrdinalIgnoreCase)))
+                    (string.Equals(issue.Path, node.Path, StringComparison.OrdinalIgnoreCase) ||
+                     issue.Path.StartsWith(node.Path + ".", StringComparison.OrdinalIgnoreCase)))
                 {
                     messages.Add($"[{issue.Code}] {issue.Path}: {issue.Message}");
                 }
             }
 
             if (messages.Count > 0)
-                node.SetConfigurationFailure(string.Join(System.Environment.NewLine, messages));
+                node.SetConfigurationFailure(string.Join(Environment.NewLine, messages));
         }
 
         return new PartTreeBuildResult(tree, new BindingValidationReport(issues));
@@ -115,10 +115,10 @@ public sealed class PartTreeBuilder
     {
         // The text is a ';' separated list, for example "Arm.Grip; Arm.Vac" gives two paths. Empty
         // entries are dropped after trimming.
-        string[] paths = text.Split(';', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
+        string[] paths = text.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         if (!reference.Multiple && paths.Length > 1)
             return "此角色只允许选择一个部件。";
-        var unique = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+        var unique = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (string path in paths)
         {
             // Returns on the first fault, so each role reports at most one issue.
@@ -129,7 +129,7 @@ public sealed class PartTreeBuilder
             {
                 target = equipment.GetRequiredPart(path);
             }
-            catch (System.InvalidOperationException exception)
+            catch (InvalidOperationException exception)
             {
                 // The lookup's own message is passed through as the issue text.
                 return exception.Message;
@@ -177,8 +177,8 @@ public sealed class PartTreeBuilder
         PartBase part;
         try
         {
-            part = System.Activator.CreateInstance(type.ClrType) as PartBase
-                ?? throw new System.InvalidOperationException("注册类型不是 PartBase。");
+            part = Activator.CreateInstance(type.ClrType) as PartBase
+                ?? throw new InvalidOperationException("注册类型不是 PartBase。");
             // Identity and parameters are set before Apply, ValidatePorts and
             // RegisterUsageCounters, because all three read Path or Params.
             part.Key = id;
@@ -187,7 +187,7 @@ public sealed class PartTreeBuilder
             part.Parent = parent;
             part.OwningStationKey = stationKey;
             part.Params = new ReadOnlyDictionary<string, string>(
-                new Dictionary<string, string>(declaration.Params, System.StringComparer.OrdinalIgnoreCase));
+                new Dictionary<string, string>(declaration.Params, StringComparer.OrdinalIgnoreCase));
             part.UsageRecorder = usageRecorder;
             part.SetPortConfiguration(declaration.Ports);
 
@@ -202,7 +202,7 @@ public sealed class PartTreeBuilder
             ValidatePorts(declaration, part.GetType(), path, owned, usedResources, issues);
             RegisterUsageCounters(part, usageRecorder);
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             // Any failure here drops the part and its whole subtree. Resources its ports already
             // claimed stay in usedResources.
@@ -233,14 +233,14 @@ public sealed class PartTreeBuilder
 
     private static void ValidatePorts(
         PartDecl declaration,
-        System.Type type,
+        Type type,
         string path,
         HashSet<(HardwareResourceKeyKind, string)> owned,
         Dictionary<(HardwareResourceKeyKind, string), string> usedResources,
         List<BindingValidationIssue> issues)
     {
         IReadOnlyList<PartPortDefinition> definitions = PartPortMetadata.GetDefinitions(type);
-        var configured = new Dictionary<string, PartPortConfiguration>(System.StringComparer.OrdinalIgnoreCase);
+        var configured = new Dictionary<string, PartPortConfiguration>(StringComparer.OrdinalIgnoreCase);
         foreach (PartPortConfiguration configuration in declaration.Ports)
         {
             // Port keys are compared without case. For a duplicate, the first configuration is
@@ -314,7 +314,7 @@ public sealed class PartTreeBuilder
                 part.Params.TryGetValue(profile.DueCountParam, out string? text))
             {
                 if (!long.TryParse(text, out due) || due <= 0)
-                    throw new System.InvalidOperationException(
+                    throw new InvalidOperationException(
                         $"部件 {part.Path} 的维护次数 {profile.DueCountParam} 必须为正整数。");
             }
             if (due <= 0) continue;

@@ -5,6 +5,7 @@ using BRAVANIA.Equipment.States;
 using BRAVANIA.Flow.Abstractions;
 using BRAVANIA.Flow.Models;
 using BRAVANIA.Plugin.SDK.Behavior;
+using BRAVANIA.Plugin.SDK.Registration;
 
 namespace Plugin.Platform.Equipment.Services;
 
@@ -13,7 +14,7 @@ namespace Plugin.Platform.Equipment.Services;
 /// and owns at most one such run at a time. All ownership fields are read and written only under
 /// _executionGate.
 /// </summary>
-[BRAVANIA.Plugin.SDK.Registration.Singleton]
+[Singleton]
 public sealed class StateBehaviorExecutor
 {
     private readonly Lazy<IFlowProjectHost> _projectHost;

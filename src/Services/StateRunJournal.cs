@@ -1,12 +1,13 @@
 using BRAVANIA.Core.Abstractions;
 using BRAVANIA.Plugin.SDK.Behavior;
+using BRAVANIA.Plugin.SDK.Registration;
 
 namespace Plugin.Platform.Equipment.Services;
 
 /// <summary>
 /// 设备状态流程运行记录仓库，协调设备内部文件持久化。
 /// </summary>
-[BRAVANIA.Plugin.SDK.Registration.Singleton]
+[Singleton]
 public sealed class StateRunJournal
 {
     private const string StateFolder = "equipment";
