@@ -59,7 +59,7 @@ public sealed class OnlineInteractionWaitDiNode : FlowNodeBase
 
             // The mode match ignores case; any value other than "Pulse" falls back to level
             // waiting.
-            var isPulse = string.Equals(_options.MaterialRequestMode, "Pulse", StringComparison.OrdinalIgnoreCase);
+            var isPulse = string.Equals(_options.MaterialRequestMode, MaterialRequestModes.Pulse, StringComparison.OrdinalIgnoreCase);
 
             Logger?.Debug(
                 $"联机 WaitDI {input.Name} [{input.Key}] mode={_options.MaterialRequestMode} timeout={timeoutMs}ms");
@@ -90,7 +90,7 @@ public sealed class OnlineInteractionWaitDiNode : FlowNodeBase
     /// 计算等待超时。
     /// </summary>
     private static int ResolveTimeout(OnlineInteractionOptions options) =>
-        string.Equals(options.MaterialRequestMode, "Pulse", StringComparison.OrdinalIgnoreCase)
+        string.Equals(options.MaterialRequestMode, MaterialRequestModes.Pulse, StringComparison.OrdinalIgnoreCase)
             ? options.PulseWaitTimeoutMs
             : 5000;
 

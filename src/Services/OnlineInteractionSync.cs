@@ -55,9 +55,9 @@ public sealed class OnlineInteractionSync
         // Derived flag: true only when MaterialRequestMode equals "Pulse" ignoring case, so
         // "pulse" also yields true.
         Upsert("IsPulseMode", "是否脉冲要料",
-            VarType.Bool, string.Equals(options.MaterialRequestMode, "Pulse", StringComparison.OrdinalIgnoreCase));
+            VarType.Bool, string.Equals(options.MaterialRequestMode, MaterialRequestModes.Pulse, StringComparison.OrdinalIgnoreCase));
 
-        _logger?.Debug($"[OnlineInteraction] 已同步联机交互参数到系统变量");
+        _logger?.Debug("[OnlineInteraction] 已同步联机交互参数到系统变量");
     }
 
     private void Upsert(string segment, string displayName, VarType type, object value)
@@ -65,7 +65,7 @@ public sealed class OnlineInteractionSync
         var path = Prefix + segment;
         // An existing variable is overwritten with the current value instead of registered again,
         // so repeated construction never duplicates a path.
-        if (_variableEditor!.Get(path).HasValue)
+        if (_variableEditor.Get(path).HasValue)
         {
             _variableEditor.Set(path, VariableValueConverter.ConvertValue(type, value), new WriteOrigin("Equipment"));
             return;
