@@ -9,7 +9,7 @@ using BRAVANIA.Equipment.Parts;
 namespace Plugin.Platform.Equipment.Services;
 
 /// <summary>
-/// 一个绑定校验闸门的活动报警（BRAVANIA.BindingValidation.md §7.2/§7.3）。
+/// 一个绑定校验闸门的活动报警。
 /// 装载阶段校验失败时发布报警，首条错误写入报警消息，payload 带 RecommendedAction；
 /// 校验通过时清除该报警。
 /// </summary>
