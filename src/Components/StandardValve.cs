@@ -16,7 +16,7 @@ public sealed class StandardValve : PartBase, IProcessValveIo
     /// <summary>
     /// 到位反馈等待超时（毫秒）；超时上报 <see cref="EqpCommandStatus.Failed"/>。
     /// </summary>
-    private const int _feedbackTimeoutMs = 3000;
+    private const int FeedbackTimeoutMs = 3000;
 
     /// <summary>
     /// 控制命令期望状态；null 表示未指挥过。
@@ -159,7 +159,7 @@ public sealed class StandardValve : PartBase, IProcessValveIo
                 return EqpCommandResult.Succeeded(Path, "OutputApplied", "阀输出已下发，未安装对应到位反馈。");
             }
 
-            var reached = await sensor.WaitAsync(value: true, timeoutMs: _feedbackTimeoutMs, ct).ConfigureAwait(false);
+            var reached = await sensor.WaitAsync(value: true, timeoutMs: FeedbackTimeoutMs, ct).ConfigureAwait(false);
             // A cancelled token surfaces as an exception even if the wait returned, so a cancelled
             // move reports neither success nor timeout.
             ct.ThrowIfCancellationRequested();
@@ -169,7 +169,7 @@ public sealed class StandardValve : PartBase, IProcessValveIo
                 : new EqpCommandResult(
                     EqpCommandStatus.Failed,
                     "FeedbackTimeout",
-                    $"阀门 {DisplayName} {(open ? "开" : "关")}到位等待超时（{_feedbackTimeoutMs}ms）",
+                    $"阀门 {DisplayName} {(open ? "开" : "关")}到位等待超时（{FeedbackTimeoutMs}ms）",
                     Path);
         });
 
